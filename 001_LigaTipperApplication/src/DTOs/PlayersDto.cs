@@ -1,0 +1,6 @@
+namespace LigaTipper.Application.DTOs
+{
+    internal class PlayersDto
+    {
+    }
+}

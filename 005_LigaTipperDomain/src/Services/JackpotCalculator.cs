@@ -1,0 +1,5 @@
+namespace LigaTipper.Domain.Services;
+
+public class JackpotCalculator
+{
+}
