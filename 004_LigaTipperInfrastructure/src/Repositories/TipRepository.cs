@@ -312,7 +312,7 @@ public class TipRepository : ITipRepository
 
         foreach (var item in stats)
         {
-            var matchPoints = MatchPoints.Calculate(item.MatchHome, item.MatchAway).matchPoints ?? 0;
+            var matchPoints = MatchPoints.Calculate(item.MatchHome, item.MatchAway).homePoints ?? 0;
             var hitType = calculator.DetermineHitType(item.MatchHome, item.MatchAway, item.TipHome, item.TipAway, matchPoints);
             // A null hit type means the tip earned nothing and is not recorded.
             if (hitType is { } type)
