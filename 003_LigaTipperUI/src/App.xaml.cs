@@ -123,7 +123,12 @@ namespace LigaTipper.UI
                     services.AddScoped<IJackpotRepository, JackpotRepository>();
                     services.AddScoped<IExtraTipRepository, ExtraTipRepository>();
                     services.AddScoped<IWinningsRepository, WinningsRepository>();
-                    services.AddSingleton<PointsSettings>();
+                    // The stored point values, read once the database exists (first resolved after start).
+                    services.AddSingleton(provider =>
+                    {
+                        using var scope = provider.CreateScope();
+                        return scope.ServiceProvider.GetRequiredService<ITipRepository>().GetPointsSettingsAsync().GetAwaiter().GetResult();
+                    });
                     services.AddSingleton<PointsCalculator>();
 
                     services.AddSingleton<MainWindow>();
