@@ -62,4 +62,17 @@ public class EntryTests
         await app.EnterTipsAsync(2, 1, (1, 0), (2, 1));
         await AssertCalculatedAsync(app);
     }
+
+    [Fact]
+    public async Task Points_FollowTheStoredPointValues()
+    {
+        using var app = await TestApp.CreateAsync();
+        await app.AddPlayerAsync(1, "Anna");
+        await app.SqlAsync("UPDATE Start SET Pkt_Genau = 4, Pkt_Daneben = 0");
+        await app.EnterResultsAsync(1, (2, 1), (1, 1));
+
+        await app.EnterTipsAsync(1, 1, (2, 1), (2, 2));
+
+        Assert.Equal(new (int?, int?, int?)[] { (11, 1, 4), (12, 1, 2) }, await TipPointsAsync(app));
+    }
 }

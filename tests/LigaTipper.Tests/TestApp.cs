@@ -49,7 +49,11 @@ public sealed class TestApp : IDisposable
         services.AddScoped<IJackpotRepository, JackpotRepository>();
         services.AddScoped<IExtraTipRepository, ExtraTipRepository>();
         services.AddScoped<IWinningsRepository, WinningsRepository>();
-        services.AddSingleton<PointsSettings>();
+        services.AddSingleton(provider =>
+        {
+            using var scope = provider.CreateScope();
+            return scope.ServiceProvider.GetRequiredService<ITipRepository>().GetPointsSettingsAsync().GetAwaiter().GetResult();
+        });
         services.AddSingleton<PointsCalculator>();
         configure?.Invoke(services);
 

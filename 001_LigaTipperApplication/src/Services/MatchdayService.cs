@@ -91,8 +91,8 @@ namespace LigaTipper.Application.Services
             }
 
             // Summen sollten synchron berechnet werden, da sie auf dem gleichen Kontext basieren
-            double bsum = await _jackpotRepository.GetSmallJackpotSumAsync(ct);
-            double bbsum = await _jackpotRepository.GetBigJackpotSumAsync(ct);
+            double bsum = await _jackpotRepository.GetBigJackpotSumAsync(ct);
+            double bbsum = await _jackpotRepository.GetSmallJackpotSumAsync(ct);
 
             // Integer division splits the jackpot into 34 shares, so 1000 gives 29 per matchday
             // and loses the remainder of 14. The amount is the shares accrued through the next
