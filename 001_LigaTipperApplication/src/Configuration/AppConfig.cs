@@ -17,4 +17,6 @@ public class AppConfig
     public string? MainBackColor { get; set; }
     public string? ColorSchema { get; set; }
     public string? MainBackColorWPF { get; set; }
+    /// <summary>Address of the league data server without a trailing slash, e.g. https://www.matchdata.example.</summary>
+    public string? LeagueServerUrl { get; set; }
 }

@@ -10,6 +10,8 @@ using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using LigaTipper.Application.Configuration;
 using LigaTipper.Application.Services.Interfaces;
 
 namespace LigaTipper.Application.Services
@@ -21,12 +23,14 @@ namespace LigaTipper.Application.Services
     {
         private readonly IHttpClientFactory _httpFactory;
         private readonly ILogger<DownloadService> _logger;
+        private readonly string? _serverUrl;
 
         private const int MaxRetries = 5;
         private static readonly TimeSpan InitialRetryDelay = TimeSpan.FromSeconds(1);
 
-        public DownloadService(IHttpClientFactory httpFactory, ILogger<DownloadService> logger)
+        public DownloadService(IHttpClientFactory httpFactory, ILogger<DownloadService> logger, IOptions<AppConfig> options)
         {
+            _serverUrl = options.Value.LeagueServerUrl;
             _httpFactory = httpFactory ?? throw new ArgumentNullException(nameof(httpFactory));
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         }
@@ -55,9 +59,9 @@ namespace LigaTipper.Application.Services
 
                 // This request names the server file that is fetched from remoteUri below, so it
                 // must finish before that download starts.
-                var url = $"https://www.matchdata.example/ltlogic.aspx?GetResult={matchday}&FileName={remoteFileName}";
+                var url = $"{_serverUrl}/ltlogic.aspx?GetResult={matchday}&FileName={remoteFileName}";
 
-                var remoteUri = $"https://www.matchdata.example/Temp/{remoteFileName}";
+                var remoteUri = $"{_serverUrl}/Temp/{remoteFileName}";
                 var localFile = Path.Combine(appTemp, $"Spieltag{matchday}.dat");
 
                 var client = CreateConfiguredClient();
@@ -120,7 +124,7 @@ namespace LigaTipper.Application.Services
                 Directory.CreateDirectory(appTemp);
 
                 var fileName = $"{matchday:00}_Spieltag.xml";
-                var remoteUri = $"https://www.matchdata.example/spieltage/{fileName}";
+                var remoteUri = $"{_serverUrl}/spieltage/{fileName}";
                 var localFile = Path.Combine(appTemp, fileName);
 
                 var client = CreateConfiguredClient();
@@ -154,7 +158,7 @@ namespace LigaTipper.Application.Services
                 Directory.CreateDirectory(appTemp);
 
                 var fileName = "Saison.xml";
-                var remoteUri = $"https://www.matchdata.example/spieltage/{fileName}";
+                var remoteUri = $"{_serverUrl}/spieltage/{fileName}";
                 var localFile = Path.Combine(appTemp, fileName);
 
                 var client = CreateConfiguredClient();
