@@ -315,7 +315,7 @@ public partial class TipPage : Page
 
         // ActivatorUtilities resolves the dialog's services from the container and fills the
         // remaining constructor parameters from the arguments given here.
-        var dialog = ActivatorUtilities.CreateInstance<TipEntryDialogWindow>(
+        var dialog = ActivatorUtilities.CreateInstance<TipEntryWindow>(
             _serviceProvider,
             player,
             _vm.SelectedMatchday,
@@ -333,7 +333,7 @@ public partial class TipPage : Page
     {
         if (_vm.SelectedMatchday <= 0) return;
 
-        var resultDlg = ActivatorUtilities.CreateInstance<ResultEntryDialogWindow>(
+        var resultDlg = ActivatorUtilities.CreateInstance<ResultEntryWindow>(
             _serviceProvider,
             _vm.SelectedMatchday,
             _vm.MatchRows.Select(r => r.Match).ToList());
