@@ -82,7 +82,7 @@ public partial class SettingsPage : Page
             return true;
 
         var result = MessageBox.Show(
-            "Die Einstellungen wurden geündert.\nSollen die ünderungen gespeichert werden?",
+            "Die Einstellungen wurden geändert.\nSollen die Änderungen gespeichert werden?",
             "Ungespeicherte Einstellungen",
             MessageBoxButton.YesNoCancel,
             MessageBoxImage.Question);
@@ -137,7 +137,7 @@ public partial class SettingsPage : Page
     {
         var dialog = new Microsoft.Win32.OpenFileDialog
         {
-            Title = "Startbild auswühlen",
+            Title = "Startbild auswählen",
             Filter = "Bilder|*.png;*.jpg;*.jpeg;*.bmp|Alle Dateien|*.*",
             CheckFileExists = true
         };
