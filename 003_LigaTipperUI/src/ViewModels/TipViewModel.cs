@@ -9,6 +9,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Text;
 using System.Xml.Linq;
 using System.Windows;
@@ -505,7 +506,7 @@ namespace LigaTipper.UI.ViewModels
                     // A conflict exists when the database holds a tip with both goals for this
                     // player on any of the file's matches.
                     var hasExistingTips = await _dbContext.Tips.AsNoTracking()
-                        .AnyAsync(t => t.MitspielerNr == tipper.Key && matchIds.Contains(t.SpielNr)
+                        .AnyAsync(t => t.MitspielerNr == tipper.Key && t.SpielNr.HasValue && matchIds.Contains(t.SpielNr.Value)
                                        && t.Heimtore.HasValue && t.Auswärtstore.HasValue, ct);
                     if (hasExistingTips)
                     {
