@@ -144,7 +144,11 @@ namespace LigaTipper.UI
             {
                 await AppHost.StartAsync();
                 using (var scope = AppHost.Services.CreateScope())
+                {
+                    // A new database file has no tables yet; it is created from the shipped script.
+                    await DatabaseScript.CreateIfEmptyAsync(scope.ServiceProvider.GetRequiredService<AppDbContext>());
                     await scope.ServiceProvider.GetRequiredService<IExtraTipRepository>().EnsureSchemaAsync();
+                }
 
                 UserSettings = UserSettingsStore.Load(AppHost.Services.GetRequiredService<IConfiguration>(), Log.Logger);
                 ThemeManager.ApplyTheme(UserSettings.ColorScheme, UserSettings.UseBackgroundGradient);
