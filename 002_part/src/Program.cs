@@ -132,6 +132,11 @@ internal static class Program
 
     private static bool IsUserData(string relativePath)
     {
-        return false;
+        // The SQLite database next to the app (with its journal files) holds the user's game and
+        // is never replaced by an update.
+        var extension = Path.GetExtension(relativePath);
+        return extension.Equals(".db", StringComparison.OrdinalIgnoreCase)
+            || extension.Equals(".db-wal", StringComparison.OrdinalIgnoreCase)
+            || extension.Equals(".db-shm", StringComparison.OrdinalIgnoreCase);
     }
 }
