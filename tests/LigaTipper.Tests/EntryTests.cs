@@ -38,9 +38,7 @@ public class EntryTests
     public async Task EnteringResults_ScoresTipsAndPaysJackpotsAndPrizes_AndASecondSaveChangesNothing()
     {
         using var app = await CreateLeagueAsync();
-        var tips = app.Get<ITipRepository>();
-        foreach (var (match, player, home, away) in new[] { (11, 1, 2, 1), (12, 1, 1, 1), (11, 2, 1, 0), (12, 2, 2, 1) })
-            await tips.AddOrUpdateTipAsync(new() { MatchId = match, PlayerId = player, HomeGoals = home, AwayGoals = away });
+        await app.StoreTipsAsync((11, 1, 2, 1), (12, 1, 1, 1), (11, 2, 1, 0), (12, 2, 2, 1));
 
         await app.EnterResultsAsync(1, (2, 1), (0, 0));
         await AssertCalculatedAsync(app);

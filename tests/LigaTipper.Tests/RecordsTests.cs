@@ -20,9 +20,7 @@ public class RecordsTests
         await app.SqlAsync("INSERT INTO EwigEinzel (Name, Punkte, Saison) VALUES ({0}, {1}, {2})", "Alt", 7, "2025/2026");
         await app.AddPlayerAsync(1, "Anna");
         await app.AddPlayerAsync(2, "Ben");
-        var tips = app.Get<ITipRepository>();
-        foreach (var (match, player, home, away) in new[] { (11, 1, 2, 1), (12, 1, 1, 1), (21, 1, 1, 0), (11, 2, 1, 0), (12, 2, 2, 1), (21, 2, 2, 0) })
-            await tips.AddOrUpdateTipAsync(new() { MatchId = match, PlayerId = player, HomeGoals = home, AwayGoals = away });
+        await app.StoreTipsAsync((11, 1, 2, 1), (12, 1, 1, 1), (21, 1, 1, 0), (11, 2, 1, 0), (12, 2, 2, 1), (21, 2, 2, 0));
         // Anna scores 5 and 3 on matchday 1 and 5 on matchday 2, Ben 2 and 0, then 3.
         await app.EnterResultsAsync(1, (2, 1), (0, 0));
         await app.EnterResultsAsync(2, (1, 0));

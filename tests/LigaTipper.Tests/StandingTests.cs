@@ -8,13 +8,6 @@ namespace LigaTipper.Tests;
 /// <summary>The standings page: matchday and total points with extras and tie-breaks, and the prize ranking behind the winnings.</summary>
 public class StandingTests
 {
-    private static async Task EnterTipsAsync(TestApp app, params (int Match, int Player, int Home, int Away)[] tips)
-    {
-        var repository = app.Get<ITipRepository>();
-        foreach (var (match, player, home, away) in tips)
-            await repository.AddOrUpdateTipAsync(new() { MatchId = match, PlayerId = player, HomeGoals = home, AwayGoals = away });
-    }
-
     [Fact]
     public async Task Standings_MatchdayAndTotalPoints_HitCounts_ExtraPoints_AndWinnings()
     {
@@ -25,7 +18,7 @@ public class StandingTests
         var extraTips = app.Get<IExtraTipRepository>();
         await extraTips.SaveAsync(new ExtraTip { PlayerId = 1, CupRound = "Finale" });
         await extraTips.SaveAsync(new ExtraTip { PlayerId = 2, CupRound = "1. Runde" });
-        await EnterTipsAsync(app, (11, 1, 2, 1), (12, 1, 0, 0), (21, 1, 1, 3), (11, 2, 1, 0), (12, 2, 2, 2), (21, 2, 0, 1));
+        await app.StoreTipsAsync((11, 1, 2, 1), (12, 1, 0, 0), (21, 1, 1, 3), (11, 2, 1, 0), (12, 2, 2, 2), (21, 2, 0, 1));
         await app.EnterResultsAsync(1, (2, 1), (1, 1));
         await app.EnterResultsAsync(2, (0, 2));
 
@@ -53,7 +46,7 @@ public class StandingTests
         await app.Get<IExtraTipRepository>().SaveAsync(new ExtraTip { PlayerId = 2, CupRound = "1. Runde" });
         // Results 2:1, 1:1, 3:0, 0:2. All but Emil have 10 in total: Dora 5+5, Cara and Ben 3+3+2+2,
         // Anna 5+3 and 2 extra. Emil has 1.
-        await EnterTipsAsync(app,
+        await app.StoreTipsAsync(
             (11, 1, 2, 1), (12, 1, 1, 1), (13, 1, 0, 1),
             (11, 2, 2, 1), (12, 2, 0, 0), (13, 2, 0, 1),
             (11, 3, 2, 0), (12, 3, 0, 0), (13, 3, 4, 1), (14, 3, 1, 3),

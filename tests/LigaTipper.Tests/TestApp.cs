@@ -99,6 +99,14 @@ public sealed class TestApp : IDisposable
         await RecalculateAsync(matchday);
     }
 
+    /// <summary>Stores tips (match, player, goals) without recalculating, as a tip file stores them before its results.</summary>
+    public async Task StoreTipsAsync(params (int Match, int Player, int Home, int Away)[] tips)
+    {
+        var repository = Get<ITipRepository>();
+        foreach (var (match, player, home, away) in tips)
+            await repository.AddOrUpdateTipAsync(new PlayerTip { MatchId = match, PlayerId = player, HomeGoals = home, AwayGoals = away });
+    }
+
     /// <summary>Enters a player's tips as TipEntryWindow.Save_Click does, then recalculates.</summary>
     public async Task EnterTipsAsync(int playerId, int matchday, params (int? Home, int? Away)[] tips)
     {
