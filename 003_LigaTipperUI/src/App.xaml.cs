@@ -25,6 +25,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Options;
 using Serilog;
 using Syncfusion.Licensing;
 
@@ -179,7 +180,7 @@ namespace LigaTipper.UI
                     isSpecialUpdate = players.Any(player => string.Equals(player.EMail.Trim(), "owner@mail.example", StringComparison.OrdinalIgnoreCase));
                 }
                 var manifestName = isSpecialUpdate ? "Version_4SE.xml" : "Version_4.xml";
-                var manifestUri = new Uri($"https://updates.example/Download/{manifestName}");
+                var manifestUri = new Uri($"{AppHost.Services.GetRequiredService<IOptions<AppConfig>>().Value.UpdateServerUrl}/Download/{manifestName}");
                 var document = XDocument.Parse(await client.GetStringAsync(manifestUri));
                 var version = document.Root?.Element("Version") ?? throw new InvalidDataException("Versionsangabe fehlt.");
                 var latest = new Version(int.Parse(version.Element("Major")?.Value ?? throw new InvalidDataException()), int.Parse(version.Element("Minor")?.Value ?? throw new InvalidDataException()), int.Parse(version.Element("Build")?.Value ?? throw new InvalidDataException()), int.Parse(version.Element("Revision")?.Value ?? "0"));

@@ -1,5 +1,6 @@
 // Stands in for the league data server (results, matchday XML, season tips) that DownloadService
-// fetches from. Start: dotnet run --project stubs/LeagueServer -- <datafolder> <port>
+// fetches from, and for the update server that App.CheckForUpdatesAsync asks for Version_4.xml or
+// Version_4SE.xml and the .zip archive they name. Start: dotnet run --project stubs/LeagueServer -- <datafolder> <port>
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -21,7 +22,8 @@ namespace LigaTipper.Stubs
     /// Answers from the files of its data folder on 127.0.0.1:
     /// GET /ltlogic.aspx?GetResult=N&amp;FileName=F takes the .dat file holding "Spieltag=N" and keeps it as
     /// /Temp/F, or answers the no-results text; GET /spieltage/NN_Spieltag.xml and /spieltage/Saison.xml
-    /// give those files; anything else is 404.
+    /// give those files; GET /Download/Version_4.xml, /Download/Version_4SE.xml and /Download/NAME.zip
+    /// (no folder part) give the update files; anything else is 404.
     /// </summary>
     public sealed class LeagueServer : IDisposable
     {
@@ -93,8 +95,19 @@ namespace LigaTipper.Stubs
                     return (200, File.ReadAllBytes(file));
             }
 
+            if (path.StartsWith("/Download/") && IsUpdateFile(path["/Download/".Length..]))
+            {
+                var file = Path.Combine(_dataFolder, path["/Download/".Length..]);
+                if (File.Exists(file))
+                    return (200, File.ReadAllBytes(file));
+            }
+
             return (404, []);
         }
+
+        private static bool IsUpdateFile(string name) =>
+            name is "Version_4.xml" or "Version_4SE.xml"
+            || (name.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) && Path.GetFileName(name) == name && !name.Contains('\\'));
 
         public void Dispose() => _listener.Close();
     }

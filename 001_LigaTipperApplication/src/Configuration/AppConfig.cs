@@ -19,4 +19,6 @@ public class AppConfig
     public string? MainBackColorWPF { get; set; }
     /// <summary>Address of the league data server without a trailing slash, e.g. https://www.matchdata.example.</summary>
     public string? LeagueServerUrl { get; set; }
+    /// <summary>Address of the update server without a trailing slash, e.g. https://updates.example.</summary>
+    public string? UpdateServerUrl { get; set; }
 }
