@@ -1,5 +1,10 @@
+using System.Data.Common;
+using LigaTipper.Application.Services.Interfaces;
 using LigaTipper.Domain.Interfaces;
+using LigaTipper.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace LigaTipper.Tests;
@@ -72,5 +77,33 @@ public class EntryTests
         await app.EnterTipsAsync(1, 1, (2, 1), (2, 2));
 
         Assert.Equal(new (int?, int?, int?)[] { (11, 1, 4), (12, 1, 2) }, await TipPointsAsync(app));
+    }
+
+    [Fact]
+    public async Task Recalculation_CancelledAfterItsDelete_KeepsTheStoredTips()
+    {
+        var cancelAfterTipDelete = new CancelAfterTipDelete();
+        using var app = await TestApp.CreateAsync(services => services.ConfigureDbContext<AppDbContext>(options => options.AddInterceptors(cancelAfterTipDelete)));
+        await app.AddPlayerAsync(1, "Anna");
+        await app.EnterTipsAsync(1, 1, (2, 1), (1, 1));
+
+        cancelAfterTipDelete.Source = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            app.Get<IPlayerPointsService>().CalculatePointsForAllPlayersAsync(1, cancelAfterTipDelete.Source.Token));
+
+        Assert.Equal(2, await app.Db.Tips.AsNoTracking().CountAsync(t => t.Heimtore != null));
+    }
+
+    /// <summary>Cancels its source once a DELETE on the Tip table has run, as a user's cancel would land there.</summary>
+    private sealed class CancelAfterTipDelete : DbCommandInterceptor
+    {
+        public CancellationTokenSource? Source { get; set; }
+
+        public override ValueTask<int> NonQueryExecutedAsync(DbCommand command, CommandExecutedEventData eventData, int result, CancellationToken cancellationToken = default)
+        {
+            if (command.CommandText.StartsWith("DELETE FROM \"Tip\"", StringComparison.Ordinal))
+                Source?.Cancel();
+            return ValueTask.FromResult(result);
+        }
     }
 }

@@ -190,7 +190,9 @@ public class TipRepository : ITipRepository
 
         // ExecuteDeleteAsync runs in the database at once, outside the change tracker and before
         // SaveChangesAsync. That is why the existing tips and matches are loaded into memory
-        // first.
+        // first, and why the delete and the save share one transaction: a failed or cancelled
+        // save rolls the delete back.
+        await using var transaction = await _db.Database.BeginTransactionAsync(ct);
         await _db.Tips
             .Where(t => playerIds.Contains(t.MitspielerNr) &&
                         t.SpielNr >= firstTipId &&
@@ -252,6 +254,7 @@ public class TipRepository : ITipRepository
 
         _db.Tips.AddRange(recalculatedTips);
         await _db.SaveChangesAsync(ct);
+        await transaction.CommitAsync(ct);
     }
 
     public async Task<List<PlayerTip>> GetAllTipsForPlayerAsync(int? playerId, CancellationToken ct = default)
