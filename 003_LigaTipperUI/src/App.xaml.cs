@@ -217,10 +217,12 @@ namespace LigaTipper.UI
             }
         }
 
-        protected override async void OnExit(System.Windows.ExitEventArgs e)
+        protected override void OnExit(System.Windows.ExitEventArgs e)
         {
             UserSettings?.Save();
-            await AppHost.StopAsync();
+            // Waited for here: the dispatcher shuts down after OnExit returns, so a continuation
+            // would never run.
+            AppHost.StopAsync().GetAwaiter().GetResult();
             AppHost.Dispose();
             base.OnExit(e);
         }

@@ -193,8 +193,7 @@ public sealed class PrintReportService
             // Winnings are matched by name, case-insensitively in the current culture, not by
             // player id.
             var tips = tipPrizes.Where(x => string.Equals(x.Mitspieler, name, StringComparison.CurrentCultureIgnoreCase)).Sum(x => x.Geld);
-            // Math.Round rounds halves to even: 2.5 becomes 2 and 3.5 becomes 4.
-            var jp = big.Where(x => string.Equals(x.Mitspieler, name, StringComparison.CurrentCultureIgnoreCase)).Sum(x => (int)Math.Round(x.Geld));
+            var jp = big.Where(x => string.Equals(x.Mitspieler, name, StringComparison.CurrentCultureIgnoreCase)).Sum(x => x.Geld);
             var sjp = small.Where(x => string.Equals(x.Mitspieler, name, StringComparison.CurrentCultureIgnoreCase)).Sum(x => x.Geld);
             return (Name: name, Total: tips + jp + sjp, TipValue: tips, JackpotValue: jp, SmallJackpotValue: sjp);
         }).OrderByDescending(x => x.Total).ThenBy(x => x.Name).ToList();

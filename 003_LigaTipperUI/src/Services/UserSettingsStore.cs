@@ -237,9 +237,9 @@ public sealed class UserSettingsStore
         }
 
         // Tries the invariant culture first, then the current culture, so "1234.5" parses and a
-        // comma decimal like "1234,5" can still parse. Under the invariant culture "1,234" reads
-        // as 1234.
-        if (double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var parsed)
+        // comma decimal like "1234,5" can still parse. The invariant culture allows no thousands
+        // separator, so it does not read that comma as one.
+        if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed)
             || double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out parsed))
         {
             apply(parsed);

@@ -307,14 +307,14 @@ public class SettingsViewModel : ObservableObject
 
                 // The table is rewritten from the list, so a player removed from the list is gone
                 // and the rest come back with their current numbers.
-                var clearPlayersCommand = connection.CreateCommand();
+                await using var clearPlayersCommand = connection.CreateCommand();
                 clearPlayersCommand.Transaction = transaction;
                 clearPlayersCommand.CommandText = "DELETE FROM Mitspieler";
                 await clearPlayersCommand.ExecuteNonQueryAsync();
 
                 foreach (var player in Mitspielers)
                 {
-                    var insertPlayerCommand = connection.CreateCommand();
+                    await using var insertPlayerCommand = connection.CreateCommand();
                     insertPlayerCommand.Transaction = transaction;
                     insertPlayerCommand.CommandText = """
                         INSERT INTO Mitspieler (MitspielerNr, Mitspielername, Farbe, MitSpielernameLang, EMail, PWD)
@@ -352,7 +352,7 @@ public class SettingsViewModel : ObservableObject
                 // at an existing Mitspieler row.
                 await RestorePlayerReferencesAsync(connection, transaction, stagedPlayerReferences);
 
-                var startCommand = connection.CreateCommand();
+                await using var startCommand = connection.CreateCommand();
                 startCommand.Transaction = transaction;
                 startCommand.CommandText = """
                     UPDATE Start SET

@@ -55,7 +55,7 @@ public partial class StandingViewModel : ObservableObject
     /// </summary>
     public async Task LoadMatchdayAsync(CancellationToken ct = default)
     {
-        CurrentMatchday = await _matchRepository.GetCurrentMatchdayAsync().ConfigureAwait(false) ?? 1;
+        CurrentMatchday = await _matchRepository.GetCurrentMatchdayAsync() ?? 1;
         Title = $"Punkte am {CurrentMatchday}. Spieltag";
         TableWidth = 320;
         Rows.Clear();
@@ -305,11 +305,9 @@ public partial class StandingViewModel : ObservableObject
                 .Where(x => string.Equals(x.Mitspieler, name, StringComparison.CurrentCultureIgnoreCase))
                 .Sum(x => x.Geld);
 
-            // Each big-jackpot amount is rounded to a whole number before summing. Math.Round
-            // defaults to rounding half to even, so 2.5 becomes 2.
             var jackpotGeld = bigJackpot
                 .Where(x => string.Equals(x.Mitspieler, name, StringComparison.CurrentCultureIgnoreCase))
-                .Sum(x => (int)Math.Round(x.Geld));
+                .Sum(x => x.Geld);
 
             var dailyJackpotGeld = smallJackpot
                 .Where(x => string.Equals(x.Mitspieler, name, StringComparison.CurrentCultureIgnoreCase))

@@ -21,6 +21,7 @@ public partial class StatisticViewModel(
     private readonly IPlayerRepository _playersRepository = playersRepository;
     private List<Match> _matches = [];
     private List<StoredTip> _tips = [];
+    private bool _syncingPlayers;
 
     /// <summary>
     /// Enthält die Kennzahlenübersicht.
@@ -233,6 +234,7 @@ public partial class StatisticViewModel(
             Players.Remove(player);
         }
 
+        _syncingPlayers = true;
         for (int index = 0; index < orderedPlayers.Count; index++)
         {
             var player = orderedPlayers[index];
@@ -244,10 +246,11 @@ public partial class StatisticViewModel(
                 option = new PlayerOption { Id = playerId };
                 // The handler is attached once, when the option is created. Existing options are
                 // reused so handlers do not pile up over repeated loads. Setting IsVisible below
-                // already fires this handler and saves the selection during loading.
+                // fires this handler too, but saves nothing while the options are synced, so a
+                // saved "*" stays.
                 option.PropertyChanged += (_, args) =>
                 {
-                    if (args.PropertyName == nameof(PlayerOption.IsVisible))
+                    if (args.PropertyName == nameof(PlayerOption.IsVisible) && !_syncingPlayers)
                     {
                         SaveChartPlayerSelection();
                     }
@@ -269,6 +272,7 @@ public partial class StatisticViewModel(
                 Players.Move(currentIndex, index);
             }
         }
+        _syncingPlayers = false;
 
         // BuildHistory walks the Players collection, so it must run after the options have been
         // synced to the current players.

@@ -41,14 +41,15 @@ public class TableViewModel
     public async Task LoadAsync(TableType tableType)
     {
         // Each load rebuilds the table from scratch, so switching the table type never mixes rows
-        // from different tables.
-        Rows.Clear();
+        // from different tables. The rows are cleared after the await, so a load that was
+        // started earlier cannot append to them.
         var teams = tableType switch
         {
             TableType.Overall => await _repo.GetTeamsOverallAsync(),
             TableType.Home => await _repo.GetTeamsHomeAsync(),
             _ => await _repo.GetTeamsAwayAsync()
         };
+        Rows.Clear();
 
         // Team name is the last key, so teams with identical records still get a stable
         // alphabetical order. In the overall table the other keys are exactly what HasSameStanding

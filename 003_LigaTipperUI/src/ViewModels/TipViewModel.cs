@@ -521,7 +521,8 @@ namespace LigaTipper.UI.ViewModels
             }
             catch
             {
-                return [];
+                // A file or query that fails is no proof of no conflicts; the caller reports it.
+                throw;
             }
         }
 

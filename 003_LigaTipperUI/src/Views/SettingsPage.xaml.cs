@@ -229,6 +229,9 @@ public partial class SettingsPage : Page
                     other != player && string.Equals(other.Mitspielername?.Trim(), nickname, StringComparison.OrdinalIgnoreCase)))
             {
                 player.Mitspielername = previousNickname;
+                // The grid writes the editing text to the player after this event, so the text
+                // is reset too.
+                textBox.Text = previousNickname;
                 SettingsNotification.ShowMessage(
                     $"Der Nickname „{nickname}” ist bereits vergeben.",
                     TimeSpan.FromSeconds(4));
@@ -238,6 +241,7 @@ public partial class SettingsPage : Page
             }
             // The name is stored trimmed.
             player.Mitspielername = nickname;
+            textBox.Text = nickname;
         }
 
         _editingNicknamePlayer = null;
