@@ -87,7 +87,9 @@ public class TipRepository : ITipRepository
 
     public async Task CalculatePointsForPlayerAsync(int matchDay, int? playerId, List<PlayerTip> tips, PointsCalculator calculator, CancellationToken ct = default)
     {
-        // First delete existing tips
+        // First delete existing tips. The delete and the insert below share one transaction, so
+        // a failed or cancelled insert rolls the delete back.
+        await using var transaction = await _db.Database.BeginTransactionAsync(ct);
         await DeleteTipsForPlayerAsync(playerId, matchDay, ct);
 
         // Then insert new tips with points
@@ -141,6 +143,7 @@ public class TipRepository : ITipRepository
         }
 
         await _db.SaveChangesAsync(ct);
+        await transaction.CommitAsync(ct);
     }
 
     public async Task RecalculatePointsForPlayersAsync(int matchDay, IReadOnlyList<Player> players, PointsCalculator calculator, CancellationToken ct = default)
