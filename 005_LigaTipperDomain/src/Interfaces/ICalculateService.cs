@@ -8,12 +8,12 @@ public interface ICalculateService
     /// Exposes the PointsCalculator, whose settings decide the points.
     /// </summary>
     PointsCalculator Calculator { get; }
-    System.Threading.Tasks.Task BigJackpotAsync(System.Threading.CancellationToken ct = default);
-    System.Threading.Tasks.Task SmallJackpotAsync(System.Threading.CancellationToken ct = default);
-    System.Threading.Tasks.Task SpecialTippsAsync(System.Threading.CancellationToken ct = default);
+    Task BigJackpotAsync(CancellationToken ct = default);
+    Task SmallJackpotAsync(CancellationToken ct = default);
+    Task SpecialTippsAsync(CancellationToken ct = default);
     /// <summary>
     /// Same as the overload above, but for one named player.
     /// </summary>
-    System.Threading.Tasks.Task SpecialTippsAsync(string mitspieler, System.Threading.CancellationToken ct = default);
-    System.Threading.Tasks.Task PrizeMoneyAsync(System.Threading.CancellationToken ct = default);
+    Task SpecialTippsAsync(string mitspieler, CancellationToken ct = default);
+    Task PrizeMoneyAsync(CancellationToken ct = default);
 }

@@ -1,4 +1,5 @@
 using LigaTipper.Domain.Entities;
+using LigaTipper.Domain.Services;
 
 namespace LigaTipper.Domain.Interfaces;
 
@@ -11,11 +12,11 @@ public interface ITipRepository
     /// Points come from the calculator passed in, so its settings decide the result for this
     /// matchday.
     /// </summary>
-    Task CalculatePointsForPlayerAsync(int matchDay, int? playerId, List<PlayerTip> tips, LigaTipper.Domain.Services.PointsCalculator calculator, CancellationToken ct = default);
+    Task CalculatePointsForPlayerAsync(int matchDay, int? playerId, List<PlayerTip> tips, PointsCalculator calculator, CancellationToken ct = default);
     /// <summary>
     /// Recalculates one matchday for every player in the list.
     /// </summary>
-    Task RecalculatePointsForPlayersAsync(int matchDay, IReadOnlyList<Player> players, LigaTipper.Domain.Services.PointsCalculator calculator, CancellationToken ct = default);
+    Task RecalculatePointsForPlayersAsync(int matchDay, IReadOnlyList<Player> players, PointsCalculator calculator, CancellationToken ct = default);
     Task<List<PlayerTip>> GetAllTipsForPlayerAsync(int? playerId, CancellationToken ct = default);
     Task<int> GetTotalPointsForPlayerAsync(int? playerId, CancellationToken ct = default);
     /// <summary>
