@@ -1,3 +1,4 @@
+using LigaTipper.Domain.Entities;
 using LigaTipper.Infrastructure.Models;
 using Microsoft.EntityFrameworkCore;
 
@@ -84,7 +85,7 @@ public class AppDbContext : DbContext
     {
         // A keyless view mapping: queries read TeamStatistics, and migrations do not create or
         // change the view.
-        modelBuilder.Entity<LigaTipper.Domain.Entities.TeamStatistic>(eb =>
+        modelBuilder.Entity<TeamStatistic>(eb =>
         {
             eb.HasNoKey();
             eb.ToView("TeamStatistics");

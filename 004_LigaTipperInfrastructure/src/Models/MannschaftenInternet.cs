@@ -10,8 +10,8 @@ public class MannschaftenInternet
     public int? Nummer { get; set; }
 
     /// <summary>
-    /// The column keeps its underscore. The property name drops it. Mannschaftname has no
-    /// attribute, so its column is named exactly as the property.
+    /// The column keeps its underscore. The property name drops it. Mannschaftname's attribute
+    /// sets only the type, so its column is named exactly as the property.
     /// </summary>
     [Column("Mannschaftsname_Internet", TypeName = "varchar(50)")]
     public string? MannschaftsnameInternet { get; set; }

@@ -1,6 +1,7 @@
 using LigaTipper.Domain.Entities;
 using LigaTipper.Domain.Interfaces;
 using LigaTipper.Infrastructure.Data;
+using LigaTipper.Infrastructure.Models;
 using Microsoft.EntityFrameworkCore;
 
 namespace LigaTipper.Infrastructure.Repositories;
@@ -81,7 +82,7 @@ public class ExtraTipRepository : IExtraTipRepository
         var e = await _db.Zusatztipps.FirstOrDefaultAsync(x => x.Mitspieler == tip.PlayerId, ct);
         if (e is null)
         {
-            e = new Models.Zusatztipp { Mitspieler = tip.PlayerId };
+            e = new Zusatztipp { Mitspieler = tip.PlayerId };
             _db.Zusatztipps.Add(e);
         }
 

@@ -92,7 +92,7 @@ public class MatchRepository : IMatchRepository
         // Max matchday among completed matches (Hpunkte != null).
         return await _db.Spiels
             .Where(s => s.Hpunkte != null)
-            .MaxAsync(s => (int?)s.SpieltagNr);
+            .MaxAsync(s => s.SpieltagNr);
     }
 
     public async Task<List<MatchdayItem>> GetAvailableMatchdaysAsync()

@@ -1,6 +1,7 @@
 using LigaTipper.Domain.Entities;
 using LigaTipper.Domain.Interfaces;
 using LigaTipper.Infrastructure.Data;
+using LigaTipper.Infrastructure.Models;
 using Microsoft.EntityFrameworkCore;
 
 namespace LigaTipper.Infrastructure.Repositories;
@@ -46,7 +47,7 @@ public class PlayerRepository : IPlayerRepository
 
     public async Task AddAsync(Player player)
     {
-        _db.Mitspielers.Add(new LigaTipper.Infrastructure.Models.Mitspieler
+        _db.Mitspielers.Add(new Mitspieler
         {
             MitspielerNr = player.Id,
             Mitspielername = player.Name,

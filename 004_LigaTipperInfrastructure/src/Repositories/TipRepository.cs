@@ -188,8 +188,8 @@ public class TipRepository : ITipRepository
 
         // This delete range, matchDay * 10 through + 9 (30..39 for day 3), includes every id
         // written back below.
-        var firstTipId = matchDay * 10;
-        var lastTipId = firstTipId + 9;
+        var firstDeletedMatchId = matchDay * 10;
+        var lastDeletedMatchId = firstDeletedMatchId + 9;
 
         // ExecuteDeleteAsync runs in the database at once, outside the change tracker and before
         // SaveChangesAsync. That is why the existing tips and matches are loaded into memory
@@ -198,8 +198,8 @@ public class TipRepository : ITipRepository
         await using var transaction = await _db.Database.BeginTransactionAsync(ct);
         await _db.Tips
             .Where(t => playerIds.Contains(t.MitspielerNr) &&
-                        t.SpielNr >= firstTipId &&
-                        t.SpielNr <= lastTipId)
+                        t.SpielNr >= firstDeletedMatchId &&
+                        t.SpielNr <= lastDeletedMatchId)
             .ExecuteDeleteAsync(ct);
 
         // This is only a capacity hint. Duplicate players are dropped by Distinct, so the real
