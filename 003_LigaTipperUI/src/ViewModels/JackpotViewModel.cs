@@ -74,10 +74,9 @@ namespace LigaTipper.UI.ViewModels
             // Sorted by matchday, then by player name, ignoring case under the current culture.
             var ordered = list.OrderBy(r => r.SpieltagNr).ThenBy(r => r.Mitspieler, StringComparer.CurrentCultureIgnoreCase).ToList();
 
-            var rows = ordered.Count;
             // One line per winner plus a header line, plus 7 padding; the inner height is 8 less.
             // For example, 3 winners at RowHeight 24 gives 4*24+7=103, and the inner height is 95.
-            var tableHeight = (rows + 1) * RowHeight + 7;
+            var tableHeight = (ordered.Count + 1) * RowHeight + 7;
             var tableInnerHeight = tableHeight - 8;
             var info = await _matchdayService.GetCurrentMatchdayInfoAsync(ct);
 
@@ -133,8 +132,7 @@ namespace LigaTipper.UI.ViewModels
             var list = await _jackpotRepository.GetSmallJackpotAsync(ct).ConfigureAwait(false);
             var ordered = list.OrderBy(r => r.SpieltagNr).ThenBy(r => r.Mitspieler, StringComparer.CurrentCultureIgnoreCase).ToList();
 
-            var rows = ordered.Count;
-            var tableHeight = (rows + 1) * RowHeight + 7;
+            var tableHeight = (ordered.Count + 1) * RowHeight + 7;
             var tableInnerHeight = tableHeight - 8;
             var info = await _matchdayService.GetCurrentMatchdayInfoAsync(ct);
 

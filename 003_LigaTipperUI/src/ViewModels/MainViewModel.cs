@@ -16,7 +16,7 @@ namespace LigaTipper.UI.ViewModels
         public ICommand NavigateRecordsCommand { get; }
         public ICommand NavigateStandingCommand { get; }
         public ICommand NavigateStatisticCommand { get; }
-        public ICommand NavigateTabelCommand { get; }
+        public ICommand NavigateTableCommand { get; }
         public ICommand NavigateTipCommand { get; }
         public ICommand NavigateSettingsCommand { get; }
 
@@ -30,7 +30,7 @@ namespace LigaTipper.UI.ViewModels
             NavigateRecordsCommand = new RelayCommand(_ => _navigationService.Navigate<RecordsPage>());
             NavigateStandingCommand = new RelayCommand(_ => _navigationService.Navigate<StandingPage>());
             NavigateStatisticCommand = new RelayCommand(_ => _navigationService.Navigate<StatisticPage>());
-            NavigateTabelCommand = new RelayCommand(_ => _navigationService.Navigate<TablePage>());
+            NavigateTableCommand = new RelayCommand(_ => _navigationService.Navigate<TablePage>());
             NavigateTipCommand = new RelayCommand(_ => _navigationService.Navigate<TipPage>());
             NavigateSettingsCommand = new RelayCommand(_ => _navigationService.Navigate<SettingsPage>());
         }

@@ -14,6 +14,7 @@ using LigaTipper.Infrastructure.Data;
 using LigaTipper.Infrastructure.Models;
 using LigaTipper.UI.Services;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.Extensions.Options;
 
 namespace LigaTipper.UI.ViewModels;
@@ -707,7 +708,7 @@ public class SettingsViewModel : ObservableObject
             ?? throw new InvalidOperationException($"Das Entity {entityType.Name} ist nicht im Datenmodell registriert.");
         var tableName = entity.GetTableName()
             ?? throw new InvalidOperationException($"Für {entityType.Name} ist keine Tabelle definiert.");
-        var storeObject = Microsoft.EntityFrameworkCore.Metadata.StoreObjectIdentifier.Table(tableName, entity.GetSchema());
+        var storeObject = StoreObjectIdentifier.Table(tableName, entity.GetSchema());
         var columnName = entity.FindProperty(propertyName)?.GetColumnName(storeObject)
             ?? throw new InvalidOperationException($"Die Spalte {propertyName} für {entityType.Name} wurde nicht gefunden.");
         return new PlayerReferenceTable(tableName, columnName);

@@ -182,8 +182,7 @@ public partial class StandingViewModel : ObservableObject
     public async Task PrepareTotalsViewAsync(CancellationToken ct = default)
     {
         Title = "Gesamtstand";
-        var settings = await _tipRepository.GetPointsSettingsAsync(ct).ConfigureAwait(false);
-        _preparedTotalSettings = settings;
+        _preparedTotalSettings = await _tipRepository.GetPointsSettingsAsync(ct).ConfigureAwait(false);
         TieBreakPointValues = _preparedTotalSettings.GetTieBreakPointValues();
         // Each tie-break column adds 76 to a base of 500. For example, 3 values give 728.
         TableWidth = 500 + (TieBreakPointValues.Count * 76);

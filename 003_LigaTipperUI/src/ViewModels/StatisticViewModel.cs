@@ -898,7 +898,7 @@ public partial class StatisticViewModel(
                 team.Key, team.Sum(item => item.Points), scoreCounts));
         }
 
-        var tipTable = new Dictionary<string, MutablePredictedTable>(
+        var tipTable = new Dictionary<string, MutablePredictedTableRow>(
             StringComparer.CurrentCultureIgnoreCase);
         // Unlike the team points, this loop has no Points filter, so tips on unscored matches also
         // enter the table.
@@ -914,10 +914,10 @@ public partial class StatisticViewModel(
             }
             if (!tipTable.TryGetValue(match.HomeTeam, out var home))
                 tipTable[match.HomeTeam] = home =
-                    new MutablePredictedTable(match.HomeTeam);
+                    new MutablePredictedTableRow(match.HomeTeam);
             if (!tipTable.TryGetValue(match.AwayTeam, out var away))
                 tipTable[match.AwayTeam] = away =
-                    new MutablePredictedTable(match.AwayTeam);
+                    new MutablePredictedTableRow(match.AwayTeam);
             home.AddGame(tip.HomeGoals!.Value, tip.AwayGoals!.Value, true);
             away.AddGame(tip.HomeGoals!.Value, tip.AwayGoals!.Value, false);
         }
@@ -1109,7 +1109,7 @@ public partial class StatisticViewModel(
     /// <summary>
     /// Ermittelt die Kennzahlen einer aus Tipps abgeleiteten Mannschaft.
     /// </summary>
-    private sealed class MutablePredictedTable(string team)
+    private sealed class MutablePredictedTableRow(string team)
     {
         public string Team { get; } = team;
         public int Points { get; private set; }

@@ -26,7 +26,7 @@ public class TableViewModel
         public int Tp { get; set; }
         public int Tm { get; set; }
         public int Differenz { get; set; }
-        public System.Windows.Media.Brush Background { get; set; } = System.Windows.Media.Brushes.White;
+        public Brush Background { get; set; } = Brushes.White;
     }
 
     public enum TableType { Overall, Home, Away }
@@ -167,18 +167,18 @@ public class TableViewModel
     /// Positions 1–4, 5–6, 7, 16 and 17 onwards are coloured, and 8 to 15 stay white. Every call
     /// creates a new brush.
     /// </summary>
-    private static System.Windows.Media.Brush GetBrushForPosition(int position)
+    private static Brush GetBrushForPosition(int position)
     {
         if (position <= 4)
-            return new System.Windows.Media.SolidColorBrush((Color)ColorConverter.ConvertFromString("#B0E4BC"));
+            return new SolidColorBrush((Color)ColorConverter.ConvertFromString("#B0E4BC"));
         if (position == 5 || position == 6)
-            return new System.Windows.Media.SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFFFC0"));
+            return new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFFFC0"));
         if (position == 7)
-            return new System.Windows.Media.SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFEBCD"));
+            return new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFEBCD"));
         if (position == 16)
-            return new System.Windows.Media.SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFC0CB"));
+            return new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFC0CB"));
         if (position >= 17)
-            return new System.Windows.Media.SolidColorBrush((Color)ColorConverter.ConvertFromString("#EEA2AD"));
-        return System.Windows.Media.Brushes.White;
+            return new SolidColorBrush((Color)ColorConverter.ConvertFromString("#EEA2AD"));
+        return Brushes.White;
     }
 }

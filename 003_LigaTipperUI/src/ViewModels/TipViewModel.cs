@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using LigaTipper.Application.Configuration;
 using LigaTipper.Application.Services;
+using LigaTipper.Application.Services.Interfaces;
 using LigaTipper.Domain.Entities;
 using LigaTipper.Domain.Interfaces;
 using LigaTipper.Domain.Services;
@@ -21,8 +22,8 @@ namespace LigaTipper.UI.ViewModels
         private readonly IMatchRepository _matchRepository;
         private readonly ITipRepository _tipRepository;
         private readonly IPlayerRepository _playerRepository;
-        private readonly Application.Services.Interfaces.IPlayerPointsService _playerPointsService;
-        private readonly Application.Services.Interfaces.IDownloadService _downloadService;
+        private readonly IPlayerPointsService _playerPointsService;
+        private readonly IDownloadService _downloadService;
         private readonly ICalculateService _calculateService;
         private readonly ILogger<TipViewModel> _logger;
         private readonly AppDbContext _dbContext;
@@ -47,8 +48,8 @@ namespace LigaTipper.UI.ViewModels
             IMatchRepository matchRepository,
             ITipRepository tipRepository,
             IPlayerRepository playerRepository,
-            Application.Services.Interfaces.IPlayerPointsService playerPointsService,
-            Application.Services.Interfaces.IDownloadService downloadService,
+            IPlayerPointsService playerPointsService,
+            IDownloadService downloadService,
             ICalculateService calculateService,
             ILogger<TipViewModel> logger,
             IOptions<AppConfig> appConfig,
@@ -343,7 +344,7 @@ namespace LigaTipper.UI.ViewModels
         {
             try
             {
-                var dict = await _matchRepository.GetAvailableMatchdaysAsync().ConfigureAwait(false);
+                var matchdays = await _matchRepository.GetAvailableMatchdaysAsync().ConfigureAwait(false);
                 // The preferred matchday is read before the dispatcher block because clearing
                 // SelectedMatchdayItem there sets SelectedMatchday to 0, and that also writes 0
                 // into the saved settings.
@@ -357,7 +358,7 @@ namespace LigaTipper.UI.ViewModels
 
                     // The newest matchday comes first, so the fallback below picks the highest
                     // matchday.
-                    foreach (var item in dict.OrderByDescending(k => k.Matchday))
+                    foreach (var item in matchdays.OrderByDescending(m => m.Matchday))
                     {
                         Spieltage.Add(new MatchdayItem { Matchday = item.Matchday, DateText = item.DateText });
                     }
@@ -560,8 +561,6 @@ namespace LigaTipper.UI.ViewModels
                 foreach (var match in matches)
                     await _matchRepository.UpdateAsync(match);
 
-                // Tipps: bestehende Tipps aller Spieler bleiben unangetastet; nur überschreiben,
-                // wenn der Spieler in der XML-Datei Werte enthält (nicht None/null/leer).
                 foreach (var tip in tips)
                 {
                     // Prüfe, ob wir überschreiben dürfen
