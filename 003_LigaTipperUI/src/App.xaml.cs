@@ -57,18 +57,18 @@ namespace LigaTipper.UI
                     services.Configure<AppConfig>(context.Configuration.GetSection("AppConfig"));
                     var connStr = context.Configuration.GetConnectionString("Default")
                                   ?? throw new InvalidOperationException("Der Connection String 'Default' fehlt in der Konfiguration.");
-                    var sqliteConnectionString = new SqliteConnectionStringBuilder(connStr);
-                    var dataSource = sqliteConnectionString.DataSource;
+                    var connectionStringBuilder = new SqliteConnectionStringBuilder(connStr);
+                    var dataSource = connectionStringBuilder.DataSource;
                     if (!string.IsNullOrWhiteSpace(dataSource)
-                        && sqliteConnectionString.Mode != SqliteOpenMode.Memory
+                        && connectionStringBuilder.Mode != SqliteOpenMode.Memory
                         && !string.Equals(dataSource, ":memory:", StringComparison.OrdinalIgnoreCase))
                     {
-                        sqliteConnectionString.DataSource = Path.IsPathRooted(dataSource)
+                        connectionStringBuilder.DataSource = Path.IsPathRooted(dataSource)
                             ? Path.GetFullPath(dataSource)
                             : Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, dataSource));
                     }
 
-                    services.AddDbContext<AppDbContext>(options => options.UseSqlite(sqliteConnectionString.ToString()));
+                    services.AddDbContext<AppDbContext>(options => options.UseSqlite(connectionStringBuilder.ToString()));
 
                     services.AddHttpClient("LigaTipperClient")
                         .ConfigurePrimaryHttpMessageHandler(() => new SocketsHttpHandler
@@ -93,8 +93,6 @@ namespace LigaTipper.UI
                     services.AddTransient<RecordsViewModel>();
                     services.AddTransient<StandingViewModel>();
                     services.AddTransient<PrintReportService>();
-                    services.AddTransient<JackpotViewModel>();
-                    services.AddTransient<RecordsViewModel>();
 
                     services.AddTransient<HomePage>();
                     services.AddTransient<TablePage>();
@@ -107,7 +105,6 @@ namespace LigaTipper.UI
                     services.AddTransient<ExtraTipsPage>();
                     services.AddTransient<RecordsPage>();
                     services.AddTransient<StandingPage>();
-                    services.AddTransient<RecordsPage>();
 
                     services.AddScoped<TeamRepository>();
                     services.AddSingleton<INavigationService, NavigationService>();
@@ -137,7 +134,7 @@ namespace LigaTipper.UI
                 .Build();
         }
 
-        protected override async void OnStartup(System.Windows.StartupEventArgs e)
+        protected override async void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
 
@@ -159,11 +156,11 @@ namespace LigaTipper.UI
             catch (Exception ex)
             {
                 Log.Fatal(ex, "Anwendungsstart fehlgeschlagen");
-                System.Windows.MessageBox.Show(
+                MessageBox.Show(
                     $"LigaTipper konnte nicht gestartet werden.\n\n{ex.Message}\n\nWeitere Details stehen in der Logdatei im Ordner 'Logs'.",
                     "LigaTipper – Startfehler",
-                    System.Windows.MessageBoxButton.OK,
-                    System.Windows.MessageBoxImage.Error);
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
                 System.Windows.Application.Current.Shutdown(-1);
             }
         }
@@ -188,8 +185,8 @@ namespace LigaTipper.UI
                 if (latest <= installed) return;
                 var fileName = document.Root?.Element("File")?.Element("FileName")?.Value;
                 if (string.IsNullOrWhiteSpace(fileName) || Path.GetFileName(fileName) != fileName || !fileName.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Ungültiger Update-Dateiname.");
-                var result = System.Windows.MessageBox.Show($"Version {latest} ist verfügbar (installiert: {installed}).\nMöchtest du das Update jetzt installieren?\n\nDie Anwendung wird dafür geschlossen und anschließend neu gestartet.", "LigaTipper-Update", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Information);
-                if (result != System.Windows.MessageBoxResult.Yes) return;
+                var result = MessageBox.Show($"Version {latest} ist verfügbar (installiert: {installed}).\nMöchtest du das Update jetzt installieren?\n\nDie Anwendung wird dafür geschlossen und anschließend neu gestartet.", "LigaTipper-Update", MessageBoxButton.YesNo, MessageBoxImage.Information);
+                if (result != MessageBoxResult.Yes) return;
                 var archivePath = Path.Combine(Path.GetTempPath(), $"LigaTipper-{Guid.NewGuid():N}.zip");
                 var fileUri = new Uri(manifestUri, Uri.EscapeDataString(fileName));
                 var archive = await client.GetByteArrayAsync(fileUri);
@@ -217,7 +214,7 @@ namespace LigaTipper.UI
             }
         }
 
-        protected override void OnExit(System.Windows.ExitEventArgs e)
+        protected override void OnExit(ExitEventArgs e)
         {
             UserSettings?.Save();
             // Waited for here: the dispatcher shuts down after OnExit returns, so a continuation

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -41,13 +41,13 @@ public sealed class PrintReportService
     public async Task ExportCurrentTipsAsync(string path)
     {
         // A null current matchday becomes 0 and is rejected with non-positive values.
-        var md = await _matches.GetCurrentMatchdayAsync() ?? 0;
-        if (md <= 0)
+        var matchday = await _matches.GetCurrentMatchdayAsync() ?? 0;
+        if (matchday <= 0)
         {
             throw new InvalidOperationException("Es wurde kein aktueller Spieltag gefunden.");
         }
 
-        await ExportTipsAsync(path, new[] { md });
+        await ExportTipsAsync(path, new[] { matchday });
     }
 
     public async Task ExportTipsForMatchdayAsync(string path, int matchday)
@@ -477,7 +477,7 @@ public sealed class PrintReportService
 
         // Opens whichever name was finally written, using the shell's default handler for the
         // extension.
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(fileName) { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo(fileName) { UseShellExecute = true });
     }
 
     /// <summary>

@@ -176,8 +176,8 @@ public sealed class UserSettingsStore
                 continue;
             }
 
-            // Only the listed values are migrated. The colour scheme, icon and start-image options
-            // keep their configuration or default values.
+            // Only the listed values are migrated. The colour scheme, the icon and the other
+            // start-image options keep their configuration or default values.
             ApplyLegacyValues(settings, section, logger, settingsFile);
             return true;
         }
