@@ -11,6 +11,8 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Threading;
+using System.Xml.Linq;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 
@@ -86,7 +88,7 @@ namespace LigaTipper.UI.Views
 
 				// Queued at Loaded priority so it runs after pending layout and the middle row's
 				// ActualHeight is current.
-				await Dispatcher.InvokeAsync(UpdateGridHeight, System.Windows.Threading.DispatcherPriority.Loaded);
+				await Dispatcher.InvokeAsync(UpdateGridHeight, DispatcherPriority.Loaded);
 			}
 			catch (Exception ex)
 			{
@@ -94,7 +96,7 @@ namespace LigaTipper.UI.Views
 			}
 		}
 
-		private void PageLayout_SizeChanged(object sender, System.Windows.SizeChangedEventArgs e)
+		private void PageLayout_SizeChanged(object sender, SizeChangedEventArgs e)
 		{
 			UpdateGridHeight();
 		}
@@ -334,26 +336,26 @@ namespace LigaTipper.UI.Views
 		{
 			// The root and each player element share the name "Zusatztipps". ImportXmlAsync tells
 			// them apart by requiring a MitspielerNr or Mitspielername child.
-			var document = new System.Xml.Linq.XDocument(
-				new System.Xml.Linq.XElement("Zusatztipps",
-				rows.Select(row => new System.Xml.Linq.XElement("Zusatztipps",
-					new System.Xml.Linq.XElement("Saison", _season),
-					new System.Xml.Linq.XElement("Mitspielername", row.Player.Name),
-					new System.Xml.Linq.XElement("MitspielerNr", row.Player.Id),
-					new System.Xml.Linq.XElement("Meister", row.Tip.Champion),
-					new System.Xml.Linq.XElement("Platz2", row.Tip.Place2),
-					new System.Xml.Linq.XElement("Platz3", row.Tip.Place3),
-					new System.Xml.Linq.XElement("Platz4", row.Tip.Place4),
-					new System.Xml.Linq.XElement("Platz5", row.Tip.Place5),
-					new System.Xml.Linq.XElement("Absteiger1", row.Tip.Relegated1),
-					new System.Xml.Linq.XElement("Absteiger2", row.Tip.Relegated2),
-					new System.Xml.Linq.XElement("Absteiger3", row.Tip.Relegated3),
-					new System.Xml.Linq.XElement("Pokal", row.Tip.CupWinner),
-					new System.Xml.Linq.XElement("Pokalpunkte", row.Tip.CupPoints),
-					new System.Xml.Linq.XElement("Pokalrunde", row.Tip.CupRound)))));
+			var document = new XDocument(
+				new XElement("Zusatztipps",
+				rows.Select(row => new XElement("Zusatztipps",
+					new XElement("Saison", _season),
+					new XElement("Mitspielername", row.Player.Name),
+					new XElement("MitspielerNr", row.Player.Id),
+					new XElement("Meister", row.Tip.Champion),
+					new XElement("Platz2", row.Tip.Place2),
+					new XElement("Platz3", row.Tip.Place3),
+					new XElement("Platz4", row.Tip.Place4),
+					new XElement("Platz5", row.Tip.Place5),
+					new XElement("Absteiger1", row.Tip.Relegated1),
+					new XElement("Absteiger2", row.Tip.Relegated2),
+					new XElement("Absteiger3", row.Tip.Relegated3),
+					new XElement("Pokal", row.Tip.CupWinner),
+					new XElement("Pokalpunkte", row.Tip.CupPoints),
+					new XElement("Pokalrunde", row.Tip.CupRound)))));
 			// File.Create overwrites an existing file.
 			await using var stream = File.Create(path);
-			await document.SaveAsync(stream, System.Xml.Linq.SaveOptions.None, CancellationToken.None);
+			await document.SaveAsync(stream, SaveOptions.None, CancellationToken.None);
 		}
 
 		/// <summary>
@@ -389,7 +391,7 @@ namespace LigaTipper.UI.Views
 
 		private async Task<bool> ImportXmlAsync(string path)
 		{
-			var document = System.Xml.Linq.XDocument.Load(path);
+			var document = XDocument.Load(path);
 			// Element names are matched by local name, ignoring case and namespace.
 			var rows = document.Descendants()
 				.Where(element => string.Equals(element.Name.LocalName, "Zusatztipps", StringComparison.OrdinalIgnoreCase)
@@ -524,7 +526,7 @@ namespace LigaTipper.UI.Views
 			return sections;
 		}
 
-		private static string? GetXmlValue(System.Xml.Linq.XElement element, params string[] names)
+		private static string? GetXmlValue(XElement element, params string[] names)
 		{
 			// Returns the trimmed text of the first child matching any of the names, ignoring
 			// case, or null if none matches. An empty element yields "".

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Windows;
 using LigaTipper.Application.Services.Interfaces;
 using LigaTipper.Domain.Entities;
@@ -40,8 +41,8 @@ public partial class ResultEntryWindow : Window
                 Match = match,
                 HomeTeam = match.HomeTeam ?? string.Empty,
                 AwayTeam = match.AwayTeam ?? string.Empty,
-                HomeGoalsText = match.HomeGoals?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty,
-                AwayGoalsText = match.AwayGoals?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty
+                HomeGoalsText = match.HomeGoals?.ToString(CultureInfo.InvariantCulture) ?? string.Empty,
+                AwayGoalsText = match.AwayGoals?.ToString(CultureInfo.InvariantCulture) ?? string.Empty
             });
     }
 
@@ -92,7 +93,7 @@ public partial class ResultEntryWindow : Window
     {
         if (string.IsNullOrWhiteSpace(value)) { goals = null; return true; }
         // NumberStyles.None rejects signs, surrounding spaces and separators, so " 2" fails.
-        if (int.TryParse(value, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var parsed) && parsed >= 0)
+        if (int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out var parsed) && parsed >= 0)
         { goals = parsed; return true; }
         goals = null;
         return false;

@@ -147,22 +147,22 @@ public partial class SettingsPage : Page
 
         try
         {
-            var imageDirectory = System.IO.Path.Combine(
+            var imageDirectory = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "LigaTipper",
                 "Images");
 
             Directory.CreateDirectory(imageDirectory);
 
-            var targetPath = System.IO.Path.Combine(
+            var targetPath = Path.Combine(
                 imageDirectory,
-                System.IO.Path.GetFileName(dialog.FileName));
+                Path.GetFileName(dialog.FileName));
 
             // File.Copy onto its own source would fail, so a file already in the image folder is
             // used as it is. A file with the same name from elsewhere overwrites the earlier copy.
             if (!string.Equals(
-                    System.IO.Path.GetFullPath(dialog.FileName),
-                    System.IO.Path.GetFullPath(targetPath),
+                    Path.GetFullPath(dialog.FileName),
+                    Path.GetFullPath(targetPath),
                     StringComparison.OrdinalIgnoreCase))
             {
                 File.Copy(dialog.FileName, targetPath, overwrite: true);
@@ -398,9 +398,9 @@ public partial class SettingsPage : Page
             if (element is T typed)
                 return typed;
 
-            element = element is System.Windows.ContentElement contentElement
+            element = element is ContentElement contentElement
                 ? ContentOperations.GetParent(contentElement)
-                : System.Windows.Media.VisualTreeHelper.GetParent(element);
+                : VisualTreeHelper.GetParent(element);
         }
 
         return null;

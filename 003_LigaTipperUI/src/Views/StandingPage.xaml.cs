@@ -30,9 +30,9 @@ public partial class StandingPage : Page
     {
         // Unselecting raises this event again; the count check lets that second call end without
         // doing anything.
-        if (sender is DataGrid g && g.SelectedCells.Count > 0)
+        if (sender is DataGrid grid && grid.SelectedCells.Count > 0)
         {
-            g.UnselectAllCells();
+            grid.UnselectAllCells();
         }
     }
 
@@ -40,13 +40,13 @@ public partial class StandingPage : Page
     private static void StandingGrid_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
         // Header and scrollbar clicks are not inside a row, so sorting and scrolling still work.
-        if (sender is DataGrid g)
+        if (sender is DataGrid grid)
         {
-            var dep = e.OriginalSource as DependencyObject;
-            if (dep == null) return;
+            var source = e.OriginalSource as DependencyObject;
+            if (source == null) return;
 
             // Suchen: Liegt der Klick in einer Zeile?
-            if (ItemsControl.ContainerFromElement(g, dep) is DataGridRow)
+            if (ItemsControl.ContainerFromElement(grid, source) is DataGridRow)
             {
                 // Wir stoppen die Auswahl durch den Klick
                 e.Handled = true;

@@ -1,16 +1,19 @@
 using LigaTipper.UI.ViewModels;
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using System.Windows.Shapes;
+using System.Windows.Threading;
 
 namespace LigaTipper.UI.Views;
 
 public partial class StatisticPage : Page
 {
     private readonly StatisticViewModel _vm;
-    private Button _activePointButton;
+    private Button? _activePointButton;
     public StatisticPage(StatisticViewModel vm)
     {
         InitializeComponent();
@@ -51,9 +54,9 @@ public partial class StatisticPage : Page
 
     private void ScoringPointButton_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is not Button { Tag: int points }) return;
+        if (sender is not Button { Tag: int points } button) return;
         _vm.SelectScoringPoint(points);
-        SetView(PointValueView, (Button)sender, true);
+        SetView(PointValueView, button, true);
     }
     private void OverviewButton_Click(object sender, RoutedEventArgs e) => SetView(OverviewView, OverviewButton);
     private void ResultsButton_Click(object sender, RoutedEventArgs e) => SetView(ResultView, ResultsButton);
@@ -72,7 +75,7 @@ public partial class StatisticPage : Page
         // Deferred to Loaded priority so that layout has run on the newly visible view. While it
         // is still collapsed its ActualHeight is 0, and the constraint would do nothing.
         Dispatcher.BeginInvoke(() => ConstrainStatisticsTables(activeView),
-            System.Windows.Threading.DispatcherPriority.Loaded);
+            DispatcherPriority.Loaded);
 
         // Point-value buttons are not in the fixed list below, so the previously highlighted one
         // has to be reset here.
@@ -170,7 +173,7 @@ public partial class StatisticPage : Page
                 var ratio = (rank - minValue) / Math.Max(1, maxValue - minValue);
                 var y = top + ratio * plotHeight;
                 AddLine(left, y, left + plotWidth, y, Brushes.Gray, rank == 1 || rank == (int)maxValue ? 1.5 : 0.6);
-                AddLabel(rank.ToString(System.Globalization.CultureInfo.CurrentCulture), 0, y - 8, 25, 16, TextAlignment.Right);
+                AddLabel(rank.ToString(CultureInfo.CurrentCulture), 0, y - 8, 25, 16, TextAlignment.Right);
             }
         }
         else
@@ -182,7 +185,7 @@ public partial class StatisticPage : Page
                 // Labels run from 1 at the top to maxValue at the bottom for placement, and from
                 // maxValue down to minValue otherwise.
                 var value = isPlace ? 1 + (maxValue - 1) * i / 5 : maxValue - (maxValue - minValue) * i / 5;
-                AddLabel(value.ToString(isPlace ? "0" : "0.#", System.Globalization.CultureInfo.CurrentCulture), 0, y - 8, 25, 16, TextAlignment.Right);
+                AddLabel(value.ToString(isPlace ? "0" : "0.#", CultureInfo.CurrentCulture), 0, y - 8, 25, 16, TextAlignment.Right);
             }
         }
         for (var day = 0; day < totalDays; day++)
@@ -191,7 +194,7 @@ public partial class StatisticPage : Page
             // 2 sits at 30 + 400. A single day sits at the left edge.
             var x = left + (totalDays <= 1 ? 0 : plotWidth * day / (totalDays - 1));
             AddLine(x, top, x, top + plotHeight, Brushes.Gray, 0.6);
-            AddLabel(_vm.Matchdays[day].ToString(System.Globalization.CultureInfo.CurrentCulture), x - 12, top + plotHeight + 3, 24, 18, TextAlignment.Center);
+            AddLabel(_vm.Matchdays[day].ToString(CultureInfo.CurrentCulture), x - 12, top + plotHeight + 3, 24, 18, TextAlignment.Center);
         }
 
         Point ToPoint(int index, double value)
@@ -210,14 +213,14 @@ public partial class StatisticPage : Page
             {
                 var point = ToPoint(0, item.Values[0]);
                 var size = item.Player.IsSelectedTipper ? 10 : 7;
-                var ellipse = new System.Windows.Shapes.Ellipse { Width = size, Height = size, Fill = ToBrush(item.Player.Color) };
+                var ellipse = new Ellipse { Width = size, Height = size, Fill = ToBrush(item.Player.Color) };
                 Canvas.SetLeft(ellipse, point.X - size / 2);
                 Canvas.SetTop(ellipse, point.Y - size / 2);
                 ChartCanvas.Children.Add(ellipse);
                 continue;
             }
             if (item.Values.Count == 0) continue;
-            var polyline = new System.Windows.Shapes.Polyline
+            var polyline = new Polyline
             {
                 Stroke = ToBrush(item.Player.Color),
                 StrokeThickness = item.Player.IsSelectedTipper ? 3.5 : 2.2,
@@ -227,9 +230,9 @@ public partial class StatisticPage : Page
         }
     }
 
-    private void AddLine(double x1, double y1, double x2, double y2, System.Windows.Media.Brush brush, double thickness)
+    private void AddLine(double x1, double y1, double x2, double y2, Brush brush, double thickness)
     {
-        ChartCanvas.Children.Add(new System.Windows.Shapes.Line { X1 = x1, Y1 = y1, X2 = x2, Y2 = y2, Stroke = brush, StrokeThickness = thickness, IsHitTestVisible = false });
+        ChartCanvas.Children.Add(new Line { X1 = x1, Y1 = y1, X2 = x2, Y2 = y2, Stroke = brush, StrokeThickness = thickness, IsHitTestVisible = false });
     }
 
     private void AddLabel(string text, double x, double y, double width, double height, TextAlignment alignment)
@@ -245,10 +248,10 @@ public partial class StatisticPage : Page
     /// "16711680" (0xFF0000) gives pure blue. Any other text is tried as a WPF color name or hex
     /// string, and DodgerBlue is used when that fails too.
     /// </summary>
-    private static System.Windows.Media.Brush ToBrush(string colorText)
+    private static Brush ToBrush(string colorText)
     {
-        if (uint.TryParse(colorText, System.Globalization.NumberStyles.Integer,
-            System.Globalization.CultureInfo.InvariantCulture, out var bgr))
+        if (uint.TryParse(colorText, NumberStyles.Integer,
+            CultureInfo.InvariantCulture, out var bgr))
             return new SolidColorBrush(Color.FromRgb(
                 (byte)(bgr & 0xFF), (byte)((bgr >> 8) & 0xFF), (byte)((bgr >> 16) & 0xFF)));
         try { return (Brush)new BrushConverter().ConvertFromString(colorText); }

@@ -6,7 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 using LigaTipper.UI.ViewModels;
 using LigaTipper.UI.Helper;
-using LigaTipper.UI.Views;
+using LigaTipper.Domain.Entities;
 
 namespace LigaTipper.UI.Views;
 
@@ -310,7 +310,7 @@ public partial class TipPage : Page
     {
         // Clicks from buttons whose Tag is not a Player are ignored, as are clicks when no
         // matchday is selected.
-        if (sender is not Button { Tag: Domain.Entities.Player player } || _vm.SelectedMatchday <= 0)
+        if (sender is not Button { Tag: Player player } || _vm.SelectedMatchday <= 0)
             return;
 
         // ActivatorUtilities resolves the dialog's services from the container and fills the
