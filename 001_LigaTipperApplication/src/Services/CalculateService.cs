@@ -24,18 +24,18 @@ namespace LigaTipper.Application.Services
             // Settings are read synchronously, once, when the service is created. Later changes
             // reach Calculator only through a new instance. A missing Starts row uses the
             // PointsSettings defaults, and a missing column uses the fallback given here.
-            var s = _db.Starts.AsNoTracking().FirstOrDefault();
+            var start = _db.Starts.AsNoTracking().FirstOrDefault();
 
-            var settings = s == null
+            var settings = start == null
                 ? new PointsSettings()
                 : new PointsSettings
                 {
-                    DirectHit = s.PktGenau ?? 5,
-                    OneGoalAside = s.PktDaneben ?? 3,
-                    GoalDiff = s.PktDifferenz ?? 2,
-                    GoalSum = s.PktGesamtzahl ?? 2,
-                    GoalsHomeOrAway = s.PktHoAtore ?? 2,
-                    Trend = s.PktTendenz ?? 1
+                    DirectHit = start.PktGenau ?? 5,
+                    OneGoalAside = start.PktDaneben ?? 3,
+                    GoalDiff = start.PktDifferenz ?? 2,
+                    GoalSum = start.PktGesamtzahl ?? 2,
+                    GoalsHomeOrAway = start.PktHoAtore ?? 2,
+                    Trend = start.PktTendenz ?? 1
                 };
 
             _calculator = new PointsCalculator(settings);
@@ -317,15 +317,15 @@ namespace LigaTipper.Application.Services
 
                     foreach (var tip in group)
                     {
-                        // Only the outcome is needed, and a null outcome is passed on as its
-                        // default value.
-                        var (outcome, _) = MatchPoints.Calculate(tip.MatchHome, tip.MatchAway);
+                        // Only the home points are needed, and null home points are passed on as
+                        // their default value.
+                        var (matchHomePoints, _) = MatchPoints.Calculate(tip.MatchHome, tip.MatchAway);
                         var hitType = rankingCalculator.DetermineHitType(
                             tip.MatchHome,
                             tip.MatchAway,
                             tip.TipHome,
                             tip.TipAway,
-                            outcome.GetValueOrDefault());
+                            matchHomePoints.GetValueOrDefault());
 
                         // A tip without a hit type adds nothing to the statistics.
                         if (hitType.HasValue)
@@ -337,8 +337,7 @@ namespace LigaTipper.Application.Services
                     return stats;
                 });
 
-            // The (int?) casts together with ?? 0 let players without tips or Zusatztipps sum to 0
-            // instead of null.
+            // The ?? 0 lets players without tips or Zusatztipps sum to 0 instead of null.
             var players = await _db.Mitspielers
                 .Select(m => new
                 {
@@ -346,10 +345,10 @@ namespace LigaTipper.Application.Services
                     Name = m.Mitspielername ?? string.Empty,
                     TipPoints = _db.Tips
                                     .Where(t => t.MitspielerNr == m.MitspielerNr)
-                                    .Sum(t => (int?)t.Punkte) ?? 0,
+                                    .Sum(t => t.Punkte) ?? 0,
                     ExtraPoints = _db.Zusatztipps
                                       .Where(z => z.Mitspieler == m.MitspielerNr)
-                                      .Sum(z => (int?)z.Punkte) ?? 0
+                                      .Sum(z => z.Punkte) ?? 0
                 })
                 .ToListAsync(ct);
 

@@ -1,18 +1,20 @@
+using LigaTipper.Application.Services.Interfaces;
 using LigaTipper.Domain.Entities;
 using LigaTipper.Domain.Interfaces;
 using LigaTipper.Domain.Services;
+using LigaTipper.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace LigaTipper.Application.Services
 {
-    public class MatchdayService : Interfaces.IMatchdayService
+    public class MatchdayService : IMatchdayService
     {
-        private readonly Infrastructure.Data.AppDbContext _db;
-        private readonly Domain.Interfaces.IMatchRepository _matchRepository;
-        private readonly Domain.Interfaces.IJackpotRepository _jackpotRepository;
+        private readonly AppDbContext _db;
+        private readonly IMatchRepository _matchRepository;
+        private readonly IJackpotRepository _jackpotRepository;
         private readonly int NumberMatchesPerMatchday = 9;
 
-        public MatchdayService(Infrastructure.Data.AppDbContext db, IMatchRepository matchRepository, IJackpotRepository jackpotRepository)
+        public MatchdayService(AppDbContext db, IMatchRepository matchRepository, IJackpotRepository jackpotRepository)
         {
             _db = db ?? throw new ArgumentNullException(nameof(db));
             _matchRepository = matchRepository;
@@ -70,8 +72,8 @@ namespace LigaTipper.Application.Services
                 .AsNoTracking()
                 .FirstOrDefaultAsync(ct);
 
-            DateTime? cdate = null;
-            DateTime? ndate = null;
+            DateTime? currentDate = null;
+            DateTime? nextDate = null;
 
             // SpieltagNr is compared with the matchday number written out as text.
             var matchday = await _db.Spieltags
@@ -79,7 +81,7 @@ namespace LigaTipper.Application.Services
                 .FirstOrDefaultAsync(ct);
             if (matchday is not null)
             {
-                cdate = matchday.Datum;
+                currentDate = matchday.Datum;
             }
 
             matchday = await _db.Spieltags
@@ -87,34 +89,30 @@ namespace LigaTipper.Application.Services
                 .FirstOrDefaultAsync(ct);
             if (matchday is not null)
             {
-                ndate = matchday.Datum;
+                nextDate = matchday.Datum;
             }
 
             // Summen sollten synchron berechnet werden, da sie auf dem gleichen Kontext basieren
-            double bsum = await _jackpotRepository.GetBigJackpotSumAsync(ct);
-            double bbsum = await _jackpotRepository.GetSmallJackpotSumAsync(ct);
+            double bigJackpotPaid = await _jackpotRepository.GetBigJackpotSumAsync(ct);
+            double smallJackpotPaid = await _jackpotRepository.GetSmallJackpotSumAsync(ct);
 
             // Integer division splits the jackpot into 34 shares, so 1000 gives 29 per matchday
             // and loses the remainder of 14. The amount is the shares accrued through the next
             // matchday minus the sum already booked. With no start row it is 0.
-            int? gjp = start?.Jackpot / 34;
-            int _current = current + 1;
-            int? d = gjp * _current;
-            double d2 = d ?? 0;
-            int db = d.HasValue ? Convert.ToInt32(d2 - bsum) : 0;
+            int? bigJackpotPerMatchday = start?.Jackpot / 34;
+            int? bigJackpotAccrued = bigJackpotPerMatchday * (current + 1);
+            int bigJackpot = bigJackpotAccrued.HasValue ? Convert.ToInt32(bigJackpotAccrued.Value - bigJackpotPaid) : 0;
 
-            int? gjp2 = start?.Tagesjackpot / 34;
-            int _current2 = current + 1;
-            int? d3 = gjp2 * _current2;
-            double d4 = d3 ?? 0;
-            double dbb = d3.HasValue ? Convert.ToInt32(d4 - bbsum) : 0;
+            int? smallJackpotPerMatchday = start?.Tagesjackpot / 34;
+            int? smallJackpotAccrued = smallJackpotPerMatchday * (current + 1);
+            double smallJackpot = smallJackpotAccrued.HasValue ? Convert.ToInt32(smallJackpotAccrued.Value - smallJackpotPaid) : 0;
 
             // Past matchday 34 one share is taken off, so accrual stops at 34 shares: 29*35 - 29 =
             // 29*34.
             if ((current + 1) > 34)
             {
-                db = db - Convert.ToInt32(start?.Jackpot / 34);
-                dbb = dbb - Convert.ToInt32(start?.Tagesjackpot / 34);
+                bigJackpot = bigJackpot - Convert.ToInt32(start?.Jackpot / 34);
+                smallJackpot = smallJackpot - Convert.ToInt32(start?.Tagesjackpot / 34);
             }
 
             return new MatchdayInfo
@@ -122,10 +120,10 @@ namespace LigaTipper.Application.Services
                 SelectedMatchday = start?.Tip ?? 1,
                 CurrentMatchday = current,
                 NextMatchday = current + 1,
-                Date = cdate,
-                NextMatchDayDate = ndate,
-                BigJackpot = db,
-                SmallJackpot = Convert.ToInt32(dbb),
+                Date = currentDate,
+                NextMatchDayDate = nextDate,
+                BigJackpot = bigJackpot,
+                SmallJackpot = Convert.ToInt32(smallJackpot),
                 IsBigJackpotEnabled = start?.Jackpot > 0,
                 IsSmallJackpotEnabled = start?.Tagesjackpot > 0
             };

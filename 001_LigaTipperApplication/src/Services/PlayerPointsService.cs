@@ -3,7 +3,7 @@ using LigaTipper.Domain.Interfaces;
 using LigaTipper.Domain.Services;
 namespace LigaTipper.Application.Services
 {
-    public class PlayerPointsService : Interfaces.IPlayerPointsService
+    public class PlayerPointsService : IPlayerPointsService
     {
         private readonly IPlayerRepository _players;
         private readonly ITipRepository _tips;

@@ -68,7 +68,7 @@ public sealed class SeasonRecordService : ISeasonRecordService
         var tips = tipView
             .Select(tip => new TipScore(
                 tip.MitspielerNr!.Value,
-                tip.SpielNr!.Value / RankingSize,
+                tip.SpielNr!.Value / 10,
                 tip.Punkte!.Value))
             .ToList();
 
@@ -99,11 +99,11 @@ public sealed class SeasonRecordService : ISeasonRecordService
         var singleRecords = players
             .Select(player =>
             {
-                var matchdayPoints = tipsByPlayer.GetValueOrDefault(player.Id);
+                var playerTips = tipsByPlayer.GetValueOrDefault(player.Id);
                 // Players without tips score 0. Zero values never qualify for a table.
-                var bestMatchdayPoints = matchdayPoints == null
+                var bestMatchdayPoints = playerTips == null
                     ? 0
-                    : matchdayPoints
+                    : playerTips
                         .GroupBy(tip => tip.Matchday)
                         .Select(group => group.Sum(tip => tip.Points))
                         .DefaultIfEmpty(0)
@@ -144,9 +144,9 @@ public sealed class SeasonRecordService : ISeasonRecordService
             var scoreCountRecords = players
                 .Select(player =>
                 {
-                    var matchdays = tipsByPlayer.GetValueOrDefault(player.Id);
+                    var playerTips = tipsByPlayer.GetValueOrDefault(player.Id);
                     // Counts tips worth exactly scoreValue points, not matchdays.
-                    var count = matchdays?.Count(tip => tip.Points == scoreValue) ?? 0;
+                    var count = playerTips?.Count(tip => tip.Points == scoreValue) ?? 0;
                     return new SeasonRecord(player.Name.Trim(), count, _season);
                 })
                 .ToList();
