@@ -105,7 +105,7 @@ namespace LigaTipper.Application.Services
 
             int? smallJackpotPerMatchday = start?.Tagesjackpot / 34;
             int? smallJackpotAccrued = smallJackpotPerMatchday * (current + 1);
-            double smallJackpot = smallJackpotAccrued.HasValue ? Convert.ToInt32(smallJackpotAccrued.Value - smallJackpotPaid) : 0;
+            int smallJackpot = smallJackpotAccrued.HasValue ? Convert.ToInt32(smallJackpotAccrued.Value - smallJackpotPaid) : 0;
 
             // Past matchday 34 one share is taken off, so accrual stops at 34 shares: 29*35 - 29 =
             // 29*34.
@@ -123,7 +123,7 @@ namespace LigaTipper.Application.Services
                 Date = currentDate,
                 NextMatchDayDate = nextDate,
                 BigJackpot = bigJackpot,
-                SmallJackpot = Convert.ToInt32(smallJackpot),
+                SmallJackpot = smallJackpot,
                 IsBigJackpotEnabled = start?.Jackpot > 0,
                 IsSmallJackpotEnabled = start?.Tagesjackpot > 0
             };

@@ -477,54 +477,46 @@ namespace LigaTipper.UI.ViewModels
         public async Task<IReadOnlyList<(int PlayerId, string Name)>> GetExistingTippersAsync(
             string filePath, CancellationToken ct = default)
         {
-            try
-            {
-                // Only tips with a match id, a player id and both goals parsed and not negative
-                // are considered.
-                var spieltag = XmlDeserializer.DeserializeFromFile(filePath);
-                var tips = spieltag.Tipps
-                    .Select(tip => new
-                    {
-                        MatchId = ParseNullableInt(tip.SpielNr),
-                        PlayerId = ParseNullableInt(tip.MitspielerNr),
-                        HomeGoals = ParseNullableInt(tip.Heimtore),
-                        AwayGoals = ParseNullableInt(tip.Auswaertstore),
-                        Name = tip.Mitspielername?.Trim()
-                    })
-                    .Where(tip => tip.MatchId.HasValue && tip.PlayerId.HasValue
-                                  && tip.HomeGoals.HasValue && tip.AwayGoals.HasValue
-                                  && tip.HomeGoals.Value >= 0 && tip.AwayGoals.Value >= 0)
-                    .ToList();
-                if (tips.Count == 0) return [];
-
-                // Tipps aus der XML-Datei je Spieler gruppieren
-                var tippers = tips.GroupBy(tip => tip.PlayerId!.Value).ToArray();
-
-                var conflicts = new List<(int, string)>();
-                foreach (var tipper in tippers)
+            // Only tips with a match id, a player id and both goals parsed and not negative
+            // are considered.
+            var spieltag = XmlDeserializer.DeserializeFromFile(filePath);
+            var tips = spieltag.Tipps
+                .Select(tip => new
                 {
-                    var matchIds = tipper.Select(tip => tip.MatchId!.Value).ToArray();
-                    // A conflict exists when the database holds a tip with both goals for this
-                    // player on any of the file's matches.
-                    var hasExistingTips = await _dbContext.Tips.AsNoTracking()
-                        .AnyAsync(t => t.MitspielerNr == tipper.Key && t.SpielNr.HasValue && matchIds.Contains(t.SpielNr.Value)
-                                       && t.Heimtore.HasValue && t.Auswärtstore.HasValue, ct);
-                    if (hasExistingTips)
-                    {
-                        // The first non-blank name from the file is reported; without one, the
-                        // name is empty.
-                        var name = tipper.Select(tip => tip.Name)
-                            .FirstOrDefault(name => !string.IsNullOrWhiteSpace(name)) ?? string.Empty;
-                        conflicts.Add((tipper.Key, name));
-                    }
-                }
-                return conflicts;
-            }
-            catch
+                    MatchId = ParseNullableInt(tip.SpielNr),
+                    PlayerId = ParseNullableInt(tip.MitspielerNr),
+                    HomeGoals = ParseNullableInt(tip.Heimtore),
+                    AwayGoals = ParseNullableInt(tip.Auswaertstore),
+                    Name = tip.Mitspielername?.Trim()
+                })
+                .Where(tip => tip.MatchId.HasValue && tip.PlayerId.HasValue
+                              && tip.HomeGoals.HasValue && tip.AwayGoals.HasValue
+                              && tip.HomeGoals.Value >= 0 && tip.AwayGoals.Value >= 0)
+                .ToList();
+            if (tips.Count == 0) return [];
+
+            // Tipps aus der XML-Datei je Spieler gruppieren
+            var tippers = tips.GroupBy(tip => tip.PlayerId!.Value).ToArray();
+
+            var conflicts = new List<(int, string)>();
+            foreach (var tipper in tippers)
             {
-                // A file or query that fails is no proof of no conflicts; the caller reports it.
-                throw;
+                var matchIds = tipper.Select(tip => tip.MatchId!.Value).ToArray();
+                // A conflict exists when the database holds a tip with both goals for this
+                // player on any of the file's matches.
+                var hasExistingTips = await _dbContext.Tips.AsNoTracking()
+                    .AnyAsync(t => t.MitspielerNr == tipper.Key && t.SpielNr.HasValue && matchIds.Contains(t.SpielNr.Value)
+                                   && t.Heimtore.HasValue && t.Auswärtstore.HasValue, ct);
+                if (hasExistingTips)
+                {
+                    // The first non-blank name from the file is reported; without one, the
+                    // name is empty.
+                    var name = tipper.Select(tip => tip.Name)
+                        .FirstOrDefault(name => !string.IsNullOrWhiteSpace(name)) ?? string.Empty;
+                    conflicts.Add((tipper.Key, name));
+                }
             }
+            return conflicts;
         }
 
         /// <summary>
